@@ -500,7 +500,8 @@ namespace SharpFtpServer.Internal {
 
         private Response ListOperation(TcpClient tcpClient, string path) {
             var now = DateTime.Now;
-            var writer = new StreamWriter(tcpClient.GetStream(), ControlStreamEncoding);
+            var listing = new MemoryStream();
+            var writer = new StreamWriter(listing, ControlStreamEncoding);
 
             foreach (var dirPath in Directory.EnumerateDirectories(path)) {
                 var dirModifiedString = GetListingDateString(Directory.GetLastWriteTime(dirPath), now);
@@ -518,10 +519,12 @@ namespace SharpFtpServer.Internal {
                 writer.Flush();
             }
 
+            listing.Position = 0;
+            var byteCount = Utilities.CopyStream(listing, tcpClient.GetStream());
             var response = FtpResponses.TransferSuccessful;
             var logEntry = new FtpLogEntry {
                 ClientIp = RemoteIpEndPoint.ToString(), CommandCode = FtpCommands.LIST, ClientUsername = username,
-                ResponseCode = response.Code
+                ResponseCode = response.Code, CountOfBytes = byteCount.ToString()
             };
             Log?.Info(logEntry);
             return response;
