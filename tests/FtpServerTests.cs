@@ -58,6 +58,19 @@ namespace SharpFtpServer.Tests
 		}
 
 		[Fact]
+		public void Shutdown_ClosesOpenConnectionsAndRefusesStart()
+		{
+			using (var client = LoggedIn())
+			{
+				server.Dispose();
+				Assert.Null(client.Read());
+				Assert.True(Logged(entry => entry.StartsWith("Client disconnected") && entry.EndsWith(client.EndPoint)));
+			}
+
+			Assert.Throws<ObjectDisposedException>(() => server.Start(0));
+		}
+
+		[Fact]
 		public void Login_FollowsUserThenPassword()
 		{
 			Assert.True(Directory.Exists(UserRoot));

@@ -79,13 +79,14 @@ namespace SharpFtpServer.Internal
 
 			Stop();
 
+			// Each connection removes itself under ListLock while holding its own lock, so they are
+			// disposed outside ListLock.
+			FtpClientConnection[] openConnections;
 			lock (ListLock)
-			{
-				foreach (var connection in connections)
-					connection.Dispose();
+				openConnections = connections.ToArray();
 
-				connections.Clear();
-			}
+			foreach (var connection in openConnections)
+				connection.Dispose();
 
 			disposed = true;
 		}
