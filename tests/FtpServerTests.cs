@@ -190,6 +190,17 @@ namespace SharpFtpServer.Tests
 		}
 
 		[Fact]
+		public void Size_AnswersTheLengthInBytes()
+		{
+			File.WriteAllText(Path.Combine(UserRoot, "a.txt"), "hello, world!");
+			using (var client = LoggedIn())
+			{
+				Assert.Equal("213 13", client.Send("SIZE a.txt"));
+				Assert.StartsWith("450 ", client.Send("SIZE missing.txt"));
+			}
+		}
+
+		[Fact]
 		public void Manage_CreatesAndRemovesFilesAndFolders()
 		{
 			using (var client = LoggedIn())

@@ -564,7 +564,7 @@ namespace SharpFtpServer.Internal {
             public static readonly Response Quit = new Response(221, Properties.Resources.Code221, true);
             public static readonly Response RequestedActionNotTaken = new Response(550, Properties.Resources.Code550);
             public static readonly Response ServiceReady = new Response(220, Properties.Resources.Code220);
-            public static readonly Response Size = new Response(213, 0.ToString());
+            public static readonly Response Size = new Response(213, "{0}");
             public static readonly Response SyntaxError = new Response(501, Properties.Resources.Code501, true);
             public static readonly Response TransferAborted = new Response(426, Properties.Resources.Code426);
             public static readonly Response TransferSuccessful = new Response(226, Properties.Resources.Code226);
