@@ -201,6 +201,24 @@ namespace SharpFtpServer.Tests
 		}
 
 		[Fact]
+		public void List_SendsFoldersThenFilesAsUnixLines()
+		{
+			Directory.CreateDirectory(Path.Combine(UserRoot, "dirA"));
+			File.WriteAllText(Path.Combine(UserRoot, "f.txt"), "12345");
+			using (var client = LoggedIn())
+			{
+				var (opening, data, closing) = client.Download("LIST");
+				Assert.StartsWith("150 ", opening);
+				Assert.StartsWith("226 ", closing);
+				Assert.Equal((byte)'d', data[0]);
+				var lines = Encoding.UTF8.GetString(data).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+				Assert.Equal(2, lines.Length);
+				Assert.Matches(@"^drwxr-xr-x .* dirA\r?$", lines[0]);
+				Assert.Matches(@"^-rw-r--r-- .* 5 .* f\.txt\r?$", lines[1]);
+			}
+		}
+
+		[Fact]
 		public void Manage_CreatesAndRemovesFilesAndFolders()
 		{
 			using (var client = LoggedIn())

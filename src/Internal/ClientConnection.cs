@@ -13,7 +13,7 @@ namespace SharpFtpServer.Internal {
         protected ILogFileRouter Log { get; }
         protected IPEndPoint LocalIpEndPoint { get; private set; }
 
-        protected Encoding ControlStreamEncoding { get; } = Encoding.UTF8;
+        protected Encoding ControlStreamEncoding { get; } = new UTF8Encoding(false);
         private const string EndOfLine = "\r\n";
 
         private TcpClient controlClient;
