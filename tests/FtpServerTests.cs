@@ -230,6 +230,9 @@ namespace SharpFtpServer.Tests
 				Assert.StartsWith("250 ", client.Send("DELE f.txt"));
 				Assert.StartsWith("250 ", client.Send("RMD d"));
 				Assert.StartsWith("450 ", client.Send("MKD ../outside"));
+				// "MKD " and the x's fill 127 bytes, so the two bytes of é arrive in two reads of 128.
+				var name = new string('x', 123) + "é";
+				Assert.StartsWith($"257 \"/{name}\"", client.Send("MKD " + name));
 			}
 
 			Assert.False(File.Exists(Path.Combine(UserRoot, "f.txt")));
@@ -247,6 +250,9 @@ namespace SharpFtpServer.Tests
 				Assert.StartsWith("504 ", client.Send("TYPE E"));
 				Assert.StartsWith("200 ", client.Send("OPTS UTF8 ON"));
 				Assert.StartsWith("502 ", client.Send("NOOP"));
+				// Two commands in one read get a reply each.
+				Assert.StartsWith("200 ", client.Send("TYPE A\r\nPWD"));
+				Assert.StartsWith("257 ", client.Read());
 				Assert.StartsWith("221 ", client.Send("QUIT"));
 				Assert.Null(client.Read());
 			}

@@ -22,10 +22,12 @@ namespace SharpFtpServer.Internal {
 
         private readonly byte[] buffer = new byte[128];
         private readonly StringBuilder commandBuffer = new StringBuilder();
+        private readonly Decoder decoder;
         private readonly object lockObject = new object();
 
         protected ClientConnection(ILogFileRouter log) {
             Log = log;
+            decoder = ControlStreamEncoding.GetDecoder();
         }
 
         public bool HandleClient(TcpClient client) {
@@ -135,12 +137,16 @@ namespace SharpFtpServer.Internal {
                     return;
                 }
 
-                var bufferStr = ControlStreamEncoding.GetString(buffer, 0, bytesCount);
-                commandBuffer.Append(bufferStr);
+                // The decoder keeps a character split across two reads until its last bytes arrive.
+                var chars = new char[decoder.GetCharCount(buffer, 0, bytesCount)];
+                decoder.GetChars(buffer, 0, bytesCount, chars, 0);
+                commandBuffer.Append(chars);
 
-                if (Utilities.EndsWith(commandBuffer, EndOfLine)) {
-                    var commandLine = commandBuffer.ToString().Trim();
-                    commandBuffer.Clear();
+                // Each complete line is one command; what follows the last line break waits for more.
+                int lineLength;
+                while ((lineLength = commandBuffer.ToString().IndexOf(EndOfLine, StringComparison.Ordinal)) >= 0) {
+                    var commandLine = commandBuffer.ToString(0, lineLength).Trim();
+                    commandBuffer.Remove(0, lineLength + EndOfLine.Length);
                     var command = ParseCommandLine(commandLine);
                     var response = HandleCommand(command);
                     if (!HandleResponse(response)) {

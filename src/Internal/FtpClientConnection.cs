@@ -333,6 +333,10 @@ namespace SharpFtpServer.Internal {
         }
 
         private Response List() {
+            if (passiveListener == null) {
+                return FtpResponses.FileActionNotTaken;
+            }
+
             SetPendingOperation(ListOperation, currentDirectoryPath);
             return FtpResponses.OpeningDataTransfer.CreateCopyWith(0, "LIST");
         }

@@ -38,7 +38,7 @@ namespace SharpFtpServer.Internal
 
 			// Dual stack (IPv6 & IPv4)
 			listener.Server.DualMode = true;
-			listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+			listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			try
 			{
 				listener.Start();
