@@ -127,7 +127,7 @@ namespace SharpFtpServer.Internal
 			if (client != null)
 			{
 				var connection = new FtpClientConnection(userStore, log);
-				connection.Disposed += AsyncClientConnectionDisposed;
+				connection.Disposed += ClientConnectionDisposed;
 
 				// The Disposed handler takes this same lock, so a removal waits until the add
 				// below has finished.
@@ -146,7 +146,7 @@ namespace SharpFtpServer.Internal
 			BeginAcceptTcpClient();
 		}
 
-		private void AsyncClientConnectionDisposed(object sender, EventArgs e)
+		private void ClientConnectionDisposed(object sender, EventArgs e)
 		{
 			var clientConnection = (FtpClientConnection)sender;
 
