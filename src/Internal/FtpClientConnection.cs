@@ -301,7 +301,7 @@ namespace SharpFtpServer.Internal {
                 return FtpResponses.UnableToOpenDataConnection;
             }
 
-            var port = (ushort) passiveListenerEndpoint.Port;
+            var port = passiveListenerEndpoint.Port;
             logEntry.ServerPort = port.ToString();
             return FtpResponses.EnteringExtendedPassiveMode.CreateCopyWith(port);
         }
